@@ -25,7 +25,7 @@ namespace SOLNOTEC.Devices
             SetBridge(b);
             SetResource(d);
             SetDirection(e ?? string.Empty);
-            ID = Direction == string.Empty ? d : d + "." + Direction;
+            ID = Direction == string.Empty ? d : d + "-" + Direction;
             Address = b.Address;
             Manufacturer = "Philips";
             Model = Direction == string.Empty ? "Hue" : "Hue.Dimmer";

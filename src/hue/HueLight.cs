@@ -52,8 +52,8 @@ namespace SOLNOTEC.Devices
 
         private string GetResourceType()
         {
-            if (!isGroup) return "lights";
-            return "groups";
+            if (!isGroup) return "light";
+            return "grouped_light";
         }
 
         public override string ToString() => string.Format("[{0}] {1}{2}{3} is {4} with {5}% {6} (H:{7}%; S:{8}%; T:{9}K)", ID, Name,
@@ -361,7 +361,7 @@ namespace SOLNOTEC.Devices
                 b["dynamics"] = j;
             }
 
-            Bridge.afq(GetResourceType(), ID, b);
+            Bridge.QueueState(GetResourceType(), ID, b);
         }
 
         private static JObject OnState(bool b)

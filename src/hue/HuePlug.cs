@@ -63,7 +63,7 @@ namespace SOLNOTEC.Devices
             JObject k = new JObject();
             k.Add("on", true);
             j.Add("on", k);
-            Bridge.afq("lights", ID, j);
+            Bridge.QueueState("light", ID, j);
         }
 
         public override void setOpen()
@@ -75,7 +75,7 @@ namespace SOLNOTEC.Devices
             JObject k = new JObject();
             k.Add("on", false);
             j.Add("on", k);
-            Bridge.afq("lights", ID, j);
+            Bridge.QueueState("light", ID, j);
         }
     }
 }

@@ -47,7 +47,7 @@ namespace SOLNOTEC.Devices
             JObject k = new JObject();
             k.Add("action", "active");
             j.Add("recall", k);
-            Bridge.afq("scenes", ID, j);
+            Bridge.QueueState("scene", ID, j);
         }
     }
 }

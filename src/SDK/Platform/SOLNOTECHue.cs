@@ -1,4 +1,3 @@
-using Crestron.SimplSharp;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 using SOLNOTEC.Support;
@@ -146,7 +145,7 @@ namespace SOLNOTEC.Devices
 
             foreach (var bridge in Bridges)
             {
-                bridge.Set(console);
+                bridge.UpdateConsole(console);
             }
         }
 
@@ -281,7 +280,7 @@ namespace SOLNOTEC.Devices
 
                     foreach (var bridge in Unsigned)
                     {
-                        if (!bridge.TryPair())
+                        if (!bridge.Pair())
                         {
                             continue;
                         }
@@ -291,12 +290,12 @@ namespace SOLNOTEC.Devices
 
                     foreach (var bridge in Bridges.Where(b => b.isSigned))
                     {
-                        if (!bridge.needsDevices())
+                        if (bridge.isListening)
                         {
                             continue;
                         }
 
-                        bridge.LoadDevices();
+                        bridge.Resync();
                     }
                 }
 
@@ -359,16 +358,16 @@ namespace SOLNOTEC.Devices
                 {
                     foreach (var bridge in Unsigned)
                     {
-                        if (!bridge.TryPair())
+                        if (!bridge.Pair())
                         {
                             continue;
                         }
 
                         keyChanged(bridge);
 
-                        if (bridge.needsDevices())
+                        if (!bridge.isListening)
                         {
-                            bridge.LoadDevices();
+                            bridge.Resync();
                         }
 
                         pressed.Add(bridge);
@@ -407,7 +406,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("SOLNOTECHue.report()");
 
             var all = Bridges;
-            var pressable = all.Where(b => b.TryPair()).ToList();
+            var pressable = Unsigned;
             var silent = Silent;
 
             if (silent.Count > 0)
@@ -514,11 +513,11 @@ namespace SOLNOTEC.Devices
 
             if (existing != null)
             {
-                existing.Set(id, address, port);
+                existing.UpdateAddress(id, address, port);
 
                 if (!existing.isSigned)
                 {
-                    existing.UseKey(storedKey(existing));
+                    existing.UpdateLink(storedKey(existing));
                 }
 
                 return;
@@ -526,9 +525,9 @@ namespace SOLNOTEC.Devices
 
             var bridge = new HueBridge(this, id, address, port, name, summary);
 
-            bridge.Set(onConsole);
+            bridge.UpdateConsole(onConsole);
 
-            var verified = bridge.Verify();
+            var verified = bridge.MeResolveHello();
 
             HueBridge updated = null;
             bool duplicate;
@@ -561,17 +560,17 @@ namespace SOLNOTEC.Devices
 
                 if (updated != null)
                 {
-                    updated.Set(bridge.BridgeId, address, port);
+                    updated.UpdateAddress(bridge.BridgeId, address, port);
 
                     if (!updated.isSigned)
                     {
-                        updated.UseKey(storedKey(updated));
+                        updated.UpdateLink(storedKey(updated));
                     }
                 }
             }
             else
             {
-                bridge.UseKey(storedKey(bridge));
+                bridge.UpdateLink(storedKey(bridge));
             }
         }
         // Hue
@@ -627,7 +626,7 @@ namespace SOLNOTEC.Devices
 
                     foreach (var bridge in live)
                     {
-                        bridge.Poll();
+                        bridge.Resync();
                     }
 
                     isOnline = Bridges.Any(b => b.isOnline);
@@ -723,7 +722,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(string.Format("SOLNOTECHue.publish(b={0})", b));
 
             // Every active descendant device on the bridge.
-            foreach (var device in b.ActiveDevices())
+            foreach (var device in b.ClaimNewDevices())
             {
                 onConsole?.Invoke(string.Format("SOLNOTECHue.publish(b={0}) --> Device ({1})", b, device));
 

@@ -19,6 +19,7 @@ namespace SOLNOTEC.SDK.Platform
             this.Pairing = device;
 
             Device = new CPLLCSDKDeviceAppliance(Base, device);
+            Device.establishAttributes(new DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(ApplyConfigurationItems));
         }
 
         public Action<CPLLCSDKPairedAppliance> onApplied;

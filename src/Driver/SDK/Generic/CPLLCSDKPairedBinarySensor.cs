@@ -13,6 +13,35 @@ namespace SOLNOTEC.SDK.Platform
 {
     public partial class CPLLCSDKPairedBinarySensor : CPLLCSDKPlatformExtension
     {
+        public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing, string textOn, string textOff)
+            : base(owner, device.ID)
+        {
+            base.Device = device;
+            this.Pairing = device;
+            disposeWrapper = () => Device?.Dispose();
+
+            //  fill in settings...
+
+            _module = "CPLLCSDKPairedBinarySensor";
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = Definitions.DeviceUxCategory.Sensor;
+            Settings.ui = "sensor";
+            Settings.isDevice = true;
+            Settings.hasActions = false;
+            Settings.textClose = textOn;
+            Settings.textOpen = textOff;
+
+            //  sdk device
+
+            Device = new CPLLCSDKDeviceRelay(Base, device);
+
+            //  entry points for the state machine
+
+            Device.establishAttributes(new DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(ApplyConfigurationItems));
+            Device.establishProperties();
+        }
+
         public SOLNOTECRelayDevice Pairing { get; private set; }
 
         public CPLLCSDKDeviceRelay Device { get; private set; }

@@ -18,6 +18,37 @@ namespace SOLNOTEC.SDK.Platform
         {
         }
 
+        public CPLLCSDKPairedButtonList(CPLLCSDKPlatform owner, SOLNOTECListButtonsDevice device, string item, string[] labels, string mode, int number, bool testing = false)
+            : base(owner, device.ID)
+        {
+            base.Device = device;
+            this.Pairing = device;
+            disposeWrapper = () => Device?.Dispose();
+
+            //  fill in settings: the buttons' names, and a list with a mode is interlocked
+
+            _module = "CPLLCSDKPairedButtonList";
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = Definitions.DeviceUxCategory.Sensor;
+            Settings.ui = "list";
+            Settings.isDevice = true;
+            Settings.coverType = item;
+            Settings.labels = labels;
+            Settings.hasActions = true;
+            Settings.hasEvents = true;
+
+            //  sdk device
+
+            Device = mode == null ? new CPLLCSDKDeviceButtonList(Base, device, item, number) : new CPLLCSDKDeviceListInterlock(Base, device, item, number);
+            (Device as CPLLCSDKDeviceListInterlock)?.setMode(mode);
+
+            //  entry points for the state machine
+
+            Device.establishAttributes(new DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(ApplyConfigurationItems));
+            Device.establishProperties();
+        }
+
         public SOLNOTECListButtonsDevice Pairing { get; private set; }
 
         public CPLLCSDKDeviceButtonList Device { get; private set; }

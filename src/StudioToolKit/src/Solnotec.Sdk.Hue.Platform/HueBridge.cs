@@ -376,7 +376,7 @@ namespace SOLNOTEC.Devices
                 CreateHttp();
                 Reachable(false);
 
-                Owner.emu(this);
+                Owner.keyChanged(this);
                 Owner.onError?.Invoke("Hue Bridge " + Name + " at " + Address + " rejected our username. Press " + Owner.pressText(new HueBridge[] { this }));
 
                 return false;
@@ -433,10 +433,9 @@ namespace SOLNOTEC.Devices
             try
             {
                 JObject r3 = new JObject();
-                    r3.Add("type", "solnotec_sdk_crestron_home");
-                    r3.Add("apply", false);
+                    r3.Add("devicetype", deviceType);
 
-                    (string text, HttpOutcome outcome, int status, string reason) f3 = GetString("POST", "/api/0/config/software_update", r3.ToString(Newtonsoft.Json.Formatting.None), 1);
+                    (string text, HttpOutcome outcome, int status, string reason) f3 = GetString("POST", "/api", r3.ToString(Newtonsoft.Json.Formatting.None), 1);
 
                 if (f3.outcome != HttpOutcome.Ok || string.IsNullOrWhiteSpace(f3.text))
                 {
@@ -446,8 +445,8 @@ namespace SOLNOTEC.Devices
                 }
 
                     JObject d3 = JArray.Parse(f3.text).FirstOrDefault() as JObject;
-                    string y3 = (d3?["success"] as JObject)?.Value<string>("swversion") ?? string.Empty;
-                    if (y3 == string.Empty) { console?.Invoke("Reading configuration from the bridge at " + Address + ": " + (((d3?["error"] as JObject)?.Value<string>("description")) ?? "no version present")); return false; }
+                    string y3 = (d3?["success"] as JObject)?.Value<string>("username") ?? string.Empty;
+                    if (y3 == string.Empty) { console?.Invoke("Reading configuration from the bridge at " + Address + ": " + (((d3?["error"] as JObject)?.Value<string>("description")) ?? "no username present")); return false; }
 
                     UpdateLink(y3);
                 return true;
@@ -550,6 +549,26 @@ namespace SOLNOTEC.Devices
 
 
         /// <summary>
+        /// Takes the bridge's own id, name, model and firmware from its bridge resource and the device that owns it.
+        /// </summary>
+        private void MapBridgeObjects(List<JObject> pObjects)
+        {
+            JObject item = ResourcesOfType(pObjects, "bridge").FirstOrDefault();
+            if (item == null) return;
+
+            JObject device = pObjects.FirstOrDefault(p => p.Value<string>("id") == OwnerId(item));
+            JObject product = device?["product_data"] as JObject;
+            string deviceName = MetadataName(device);
+
+            BridgeId = (item.Value<string>("bridge_id") ?? BridgeId).Trim().ToLowerInvariant();
+            Name     = deviceName != string.Empty ? deviceName : Name;
+            Model    = product?.Value<string>("model_id")         ?? Model;
+            Firmware = product?.Value<string>("software_version") ?? Firmware;
+        }
+
+
+
+        /// <summary>
         /// Whether each device is connected, by device id. A connectivity service without a status counts as connected.
         /// </summary>
         private static Dictionary<string, bool> MapZigbeeProfiles(List<JObject> pObjects)
@@ -591,16 +610,16 @@ namespace SOLNOTEC.Devices
                 JObject product = device?["product_data"] as JObject;
                 string lightName = MetadataName(item);
 
-                light.aip(OwnerId(item));
-                light.aiq(lightName != string.Empty ? lightName : MetadataName(device));
-                light.Name = Owner.adk(this, light.BaseName);
+                light.SetDeviceId(OwnerId(item));
+                light.SetBaseName(lightName != string.Empty ? lightName : MetadataName(device));
+                light.Name = Owner.prefixed(this, light.BaseName);
                 light.Model = product?.Value<string>("model_id") ?? light.Model;
                 light.FirmwareVersion = product?.Value<string>("software_version") ?? light.FirmwareVersion;
 
                 bool reachable;
                 light.isReachable = !pReachable.TryGetValue(light.DeviceId, out reachable) | reachable;
-                light.aip(item, false);
-                light.aip(item);
+                light.BuildCapabilities(item, false);
+                light.SyncStatus(item);
                 pSeen.Add(id);
             }
         }
@@ -620,14 +639,14 @@ namespace SOLNOTEC.Devices
             pById.TryGetValue(OwnerId(pItem), out device);
             string plugName = MetadataName(pItem);
 
-            plug.aix(OwnerId(pItem));
-            plug.aiy(plugName != string.Empty ? plugName : MetadataName(device));
-            plug.Name = Owner.adk(this, plug.BaseName);
+            plug.SetDeviceId(OwnerId(pItem));
+            plug.SetBaseName(plugName != string.Empty ? plugName : MetadataName(device));
+            plug.Name = Owner.prefixed(this, plug.BaseName);
             plug.FirmwareVersion = (device?["product_data"] as JObject)?.Value<string>("software_version") ?? plug.FirmwareVersion;
 
             bool reachable;
             plug.isReachable = !pReachable.TryGetValue(plug.DeviceId, out reachable) | reachable;
-            plug.aix(pItem);
+            plug.SyncStatus(pItem);
             pSeen.Add(id);
         }
 
@@ -659,8 +678,8 @@ namespace SOLNOTEC.Devices
                 HueLight group = Store(groupId, () => new HueLight(this, groupId, true)) as HueLight;
                 if (group == null) continue;
 
-                group.aiq(groupName);
-                group.Name = Owner.adk(this, groupName);
+                group.SetBaseName(groupName);
+                group.Name = Owner.prefixed(this, groupName);
                 group.Model = item.Value<string>("type") == "zone" ? "Hue Zone" : "Hue Room";
 
                 bool first = true;
@@ -669,13 +688,13 @@ namespace SOLNOTEC.Devices
                     JObject state;
                     if (pById.TryGetValue(member.ID, out state))
                     {
-                        group.aip(state, !first);
+                        group.BuildCapabilities(state, !first);
                         first = false;
                     }
                 }
 
-                group.aip(members[0]);
-                group.aip(grouped);
+                group.SyncLight(members[0]);
+                group.SyncStatus(grouped);
                 pSeen.Add(groupId);
             }
 
@@ -701,9 +720,9 @@ namespace SOLNOTEC.Devices
                 string groupName;
                 pGroupNames.TryGetValue((item["group"] as JObject)?.Value<string>("rid") ?? string.Empty, out groupName);
 
-                scene.aje(sceneName);
-                scene.ajf(groupName ?? string.Empty);
-                scene.Name = Owner.adk(this, (scene.Group + " " + sceneName).Trim());
+                scene.SetScene(sceneName);
+                scene.SetGroup(groupName ?? string.Empty);
+                scene.Name = Owner.prefixed(this, (scene.Group + " " + sceneName).Trim());
                 pSeen.Add(id);
             }
         }
@@ -748,8 +767,8 @@ namespace SOLNOTEC.Devices
             JObject device;
             pById.TryGetValue(OwnerId(pItem), out device);
 
-            button.Name = Owner.adk(this, (MetadataName(device) + " " + pLabel).Trim());
-            button.aic(OwnerId(pItem));
+            button.Name = Owner.prefixed(this, (MetadataName(device) + " " + pLabel).Trim());
+            button.SetDeviceId(OwnerId(pItem));
             button.Number = pNumber;
 
             bool reachable;
@@ -781,7 +800,7 @@ namespace SOLNOTEC.Devices
                 lock (deviceLock)
                     sensorsByService[id] = sensor;
 
-                sensor.ajq(item);
+                sensor.SyncStatus(item);
             }
         }
 
@@ -803,13 +822,13 @@ namespace SOLNOTEC.Devices
                 JObject device;
                 pById.TryGetValue(OwnerId(item), out device);
 
-                sensor.ajq(OwnerId(item));
-                sensor.Name = Owner.adk(this, (MetadataName(device) + " " + pLabel).Trim());
+                sensor.SetDeviceId(OwnerId(item));
+                sensor.Name = Owner.prefixed(this, (MetadataName(device) + " " + pLabel).Trim());
                 sensor.FirmwareVersion = (device?["product_data"] as JObject)?.Value<string>("software_version") ?? sensor.FirmwareVersion;
 
                 bool reachable;
                 sensor.isReachable = !pReachable.TryGetValue(sensor.DeviceId, out reachable) | reachable;
-                sensor.ajq(item);
+                sensor.SyncStatus(item);
                 pSeen.Add(id);
             }
         }
@@ -974,7 +993,7 @@ namespace SOLNOTEC.Devices
                     if (!dirty) return;
 
                     GetTree();
-                    Owner.adl(this);
+                    Owner.publish(this);
             }
             catch (System.Exception ex) { Owner.onException?.Invoke("Decoding an event from the bridge at " + Address, ex); }
         }
@@ -999,7 +1018,7 @@ namespace SOLNOTEC.Devices
                     if (plug != null)
                     {
                         string before = plug.ToString();
-                        plug.aix(pEntry);
+                        plug.SyncStatus(pEntry);
                         if (plug.ToString() != before) AnnounceChange(plug);
                     }
                     else
@@ -1008,7 +1027,7 @@ namespace SOLNOTEC.Devices
                         if (light != null)
                         {
                             string before = light.ToString();
-                            light.aip(pEntry);
+                            light.SyncStatus(pEntry);
                             if (light.ToString() != before) AnnounceChange(light);
                         }
                     }
@@ -1039,9 +1058,9 @@ namespace SOLNOTEC.Devices
 
                     if (sensor == null) return false;
 
-                    string before = sensor.ajq();
-                    sensor.ajq(pEntry);
-                    if (sensor.ajq() != before) AnnounceChange(sensor);
+                    string before = sensor.ToString();
+                    sensor.SyncStatus(pEntry);
+                    if (sensor.ToString() != before) AnnounceChange(sensor);
 
                     return false;
                 }
@@ -1053,7 +1072,7 @@ namespace SOLNOTEC.Devices
 
                     SOLNOTECBaseDevice device;
                     lock (deviceLock) devices.TryGetValue(id, out device);
-                    (device as HueButton)?.aid(action);
+                    (device as HueButton)?.HandleEvent(action);
 
                     return false;
                 }
@@ -1067,7 +1086,7 @@ namespace SOLNOTEC.Devices
 
                     SOLNOTECBaseDevice device;
                     lock (deviceLock) devices.TryGetValue(id + "-" + direction, out device);
-                    (device as HueButton)?.aid(action);
+                    (device as HueButton)?.HandleEvent(action);
 
                     return false;
                 }
@@ -1124,7 +1143,7 @@ namespace SOLNOTEC.Devices
             }
 
             if (known)
-                Owner.adk(pDevice);
+                Owner.deviceChanged(pDevice);
         }
 
         #endregion

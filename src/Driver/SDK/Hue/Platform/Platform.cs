@@ -312,7 +312,7 @@ namespace SOLNOTEC.SDK.Hue.Platform
                             var bp = new CPLLCSDKPairedButton(this, button, isTesting);
                             button.onPressed = new Action<HueButton>((btn) =>
                             {
-                                bp.triggerEvent();
+                                bp.Trigger(btn.Name);
                             });
                             extension = bp;
                             break;

@@ -1,0 +1,11 @@
+namespace SOLNOTEC.Devices
+{
+    public interface IHueDevice
+    {
+        string DeviceId { get; }
+
+        bool isPresent { get; set; }
+
+        bool isReachable { get; set; }
+    }
+}
