@@ -56,6 +56,17 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke($"{GetType()}.establishActions: {Device.Name}");
         }
 
+        //  a command from the host, and the state it leaves
+
+        protected void command(string name, Action<string> action)
+        {
+            Owner.Commands[name] = v =>
+            {
+                action(v);
+                update();
+            };
+        }
+
         public virtual void establishEvents()
         {
             onConsole?.Invoke($"{GetType()}.establishEvents: {Device.Name}");

@@ -17,7 +17,7 @@ namespace SOLNOTEC.SDK.Device
         public override void establishActions()
         {
             base.establishActions();
-            Owner.Commands["press"] = v => Button.setPress();
+            command("press", v => Button.setPress());
         }
 
         //  the button's event, raised in the host

@@ -27,7 +27,7 @@ namespace SOLNOTEC.SDK.Device
         public override void establishActions()
         {
             base.establishActions();
-            Owner.Commands["press"] = v => press(int.Parse(v));
+            command("press", v => press(int.Parse(v)));
         }
 
         //  the values of a button: its name

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 
 using SOLNOTEC.BaseClass;
+using SOLNOTEC.SDK.Platform;
 
 namespace SOLNOTEC.SDK.Device
 {
@@ -21,33 +22,33 @@ namespace SOLNOTEC.SDK.Device
         public override void establishActions()
         {
             base.establishActions();
-            Owner.Commands["on"] = v => Light.setOn();
-            Owner.Commands["off"] = v => Light.setOff();
+            command("on", v => Light.setOn());
+            command("off", v => Light.setOff());
             if (Light.isDimmable)
             {
-                Owner.Commands["level"] = v =>
+                command("level", v =>
                 {
                     Light.I = number(v) / 100D;
                     Light.setI();
-                };
+                });
             }
             if (Light.isColor)
             {
-                Owner.Commands["color"] = v =>
+                command("color", v =>
                 {
                     var hs = v.Split(',').Select(number).ToArray();
                     Light.H = hs[0] / 360D;
                     Light.S = hs[1] / 100D;
                     Light.setHSV();
-                };
+                });
             }
             if (Light.isCCT)
             {
-                Owner.Commands["temperature"] = v =>
+                command("temperature", v =>
                 {
                     Light.T = (int)number(v);
                     Light.setT();
-                };
+                });
             }
         }
 
@@ -55,6 +56,7 @@ namespace SOLNOTEC.SDK.Device
 
         protected override void fill(IDictionary<string, string> state)
         {
+            (Light as SOLNOTECRelayAsLight)?.sync();
             state["on"] = Light.isOn.ToString();
             state["level"] = ((int)System.Math.Round(Light.I * 100D)).ToString();
             if (Light.isColor)

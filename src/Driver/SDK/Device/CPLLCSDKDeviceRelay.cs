@@ -21,8 +21,8 @@ namespace SOLNOTEC.SDK.Device
             base.establishActions();
             if (Location.hasActions)
             {
-                Owner.Commands["on"] = v => Relay.setOn();
-                Owner.Commands["off"] = v => Relay.setOff();
+                command("on", v => Relay.setOn());
+                command("off", v => Relay.setOff());
             }
         }
 

@@ -237,7 +237,6 @@ namespace SOLNOTEC.SDK.Platform
             {
                 paired.TryGetValue(device.ID, out extension);
             }
-            (extension?.Device as SOLNOTECRelayAsLight)?.sync();
             extension?.Update();
             extension?.onUpdate();
         }
