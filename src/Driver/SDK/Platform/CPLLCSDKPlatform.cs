@@ -44,13 +44,11 @@ namespace SOLNOTEC.SDK.Platform
             isTesting = args?.Debug ?? false;
             EX = module;
             C = space;
-            Settings = settings;
             handleDebug();
             onConsole?.Invoke($"{GetType()}: {settings.Name}");
         }
 
         public bool isTesting { get; }
-        public SOLNOTECBaseDevice Settings { get; }
         public DataDrivenConfigurationController ConfigurationController { get; protected set; }
 
         public List<IPlatformExtension> Paired
