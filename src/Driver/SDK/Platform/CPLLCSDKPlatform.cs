@@ -148,7 +148,10 @@ namespace SOLNOTEC.SDK.Platform
 
         protected void invalidIPAddress()
         {
-            noAnswer(IO.errorItem, IO.errorText + IO.getString(IO.errorItem));
+            lock (eDict)
+            {
+                eDict[IO.errorItem] = IO.errorText + IO.getString(IO.errorItem);
+            }
         }
 
         //  linking
