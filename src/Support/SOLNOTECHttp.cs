@@ -253,25 +253,10 @@ namespace SOLNOTEC.Support
                     }
                 }
             }
-            catch (OperationCanceledException)
-            {
-                noAnswer($"no answer within {pSeconds} s");
-            }
-            catch (HttpRequestException ex)
-            {
-                noAnswer(ex.Message);
-            }
-            catch (ObjectDisposedException)
-            {
-                noAnswer("closed");
-            }
             catch (Exception ex)
             {
-                noAnswer(ex.Message);
-                onException?.Invoke($"{GetType()}: {pMethod} {pPath}: ", ex);
+                failed(ex, $"{pMethod} {pPath}", $"no answer within {pSeconds} s");
             }
-
-            onConsole?.Invoke($"{GetType()}: {pMethod} {pPath}: no answer: {NoAnswerReason}");
 
             return string.Empty;
         }
@@ -314,27 +299,37 @@ namespace SOLNOTEC.Support
                     return null;
                 }
             }
-            catch (OperationCanceledException)
+            catch (Exception ex)
             {
-                noAnswer(pStop.IsCancellationRequested ? "closed" : $"no answer within {timeout} s");
+                failed(ex, $"stream {pPath}", pStop.IsCancellationRequested ? "closed" : $"no answer within {timeout} s");
             }
-            catch (HttpRequestException ex)
+
+            return null;
+        }
+
+        /// <summary>
+        /// A request that got no answer: pLate is the reason when it was cancelled or timed out.
+        /// </summary>
+        private void failed(Exception pError, string pWhat, string pLate)
+        {
+            if (pError is OperationCanceledException)
             {
-                noAnswer(ex.Message);
+                noAnswer(pLate);
             }
-            catch (ObjectDisposedException)
+            else if (pError is ObjectDisposedException)
             {
                 noAnswer("closed");
             }
-            catch (Exception ex)
+            else
             {
-                noAnswer(ex.Message);
-                onException?.Invoke($"{GetType()}: stream {pPath}: ", ex);
+                noAnswer(pError.Message);
+                if (!(pError is HttpRequestException))
+                {
+                    onException?.Invoke($"{GetType()}: {pWhat}: ", pError);
+                }
             }
 
-            onConsole?.Invoke($"{GetType()}: stream {pPath}: no answer: {NoAnswerReason}");
-
-            return null;
+            onConsole?.Invoke($"{GetType()}: {pWhat}: no answer: {NoAnswerReason}");
         }
 
         /// <summary>

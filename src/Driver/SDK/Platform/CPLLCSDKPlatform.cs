@@ -124,17 +124,24 @@ namespace SOLNOTEC.SDK.Platform
         {
             lock (eDict)
             {
-                if (eDict.Count == 0)
-                {
-                    return null;
-                }
-                var errors = new ConfigurationItemErrors();
-                foreach (var pair in eDict)
-                {
-                    errors[pair.Key] = pair.Value;
-                }
-                return errors;
+                return errorsOf(eDict);
             }
+        }
+
+        //  the field errors gathered, or none
+
+        internal static ConfigurationItemErrors errorsOf(Dictionary<string, string> gathered)
+        {
+            if (gathered.Count == 0)
+            {
+                return null;
+            }
+            var errors = new ConfigurationItemErrors();
+            foreach (var pair in gathered)
+            {
+                errors[pair.Key] = pair.Value;
+            }
+            return errors;
         }
 
         protected void noAnswer(string item, string msg)

@@ -71,19 +71,7 @@ namespace SOLNOTEC.SDK.Platform
 
         protected void onEnd() => Platform.onEnd();
 
-        protected ConfigurationItemErrors handleApplyConfigurationItemsReturn()
-        {
-            if (eDict.Count == 0)
-            {
-                return null;
-            }
-            var errors = new ConfigurationItemErrors();
-            foreach (var pair in eDict)
-            {
-                errors[pair.Key] = pair.Value;
-            }
-            return errors;
-        }
+        protected ConfigurationItemErrors handleApplyConfigurationItemsReturn() => CPLLCSDKPlatform.errorsOf(eDict);
 
         //  overridden by the paired classes
 
