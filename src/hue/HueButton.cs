@@ -53,7 +53,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(Name + " - access " + b + " ...");
             SetEvent(b ?? string.Empty);
-            if (Event == "changed" || Event == "initial_press") onPressed?.Invoke(this);
+            if (Event == "changed" || Event == "initial_press" || Event == "start") onPressed?.Invoke(this);
         }
 
         public override void setPress() => onConsole?.Invoke(Name + " - press");

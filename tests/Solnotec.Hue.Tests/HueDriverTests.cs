@@ -190,6 +190,8 @@ namespace SOLNOTEC.Tests
             Assert.Equal("True", h.State("Hallway dial Rotate left", "online"));
             h.Bridge.Change(Id("b7000001"), JObject.Parse("{'button':{'button_report':{'event':'initial_press'}}}"));
             Assert.True(Host.Until(() => h.Events.Contains("Hallway dial Button 1: pressed")));
+            h.Bridge.Change(Id("7e000001"), JObject.Parse("{'relative_rotary':{'rotary_report':{'action':'start','rotation':{'direction':'counter_clock_wise','steps':30,'duration':400}}}}"));
+            Assert.True(Host.Until(() => h.Events.Contains("Hallway dial Rotate left: pressed")));
         }
 
         [Fact]
