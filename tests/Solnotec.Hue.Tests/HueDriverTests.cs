@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 
@@ -104,6 +105,12 @@ namespace SOLNOTEC.Tests
             Assert.True(Host.Until(() => (int)At(h, Sofa, "color_temperature.mirek") == 333));
             h.Send("Sofa lamp", "off");
             Assert.True(Host.Until(() => !IsOn(h, Sofa)));
+
+            var watch = Stopwatch.StartNew();
+            h.Send("Sofa lamp", "on");
+            h.Send("Reading lamp", "on");
+            Assert.True(Host.Until(() => IsOn(h, Sofa) && IsOn(h, Reading)));
+            Assert.True(watch.ElapsedMilliseconds < 1000);
         }
 
         [Fact]
@@ -138,9 +145,13 @@ namespace SOLNOTEC.Tests
             using var h = new Host();
             h.Link();
 
+            var watch = Stopwatch.StartNew();
             h.Send("Living room", "off");
             Assert.True(Host.Until(() => !IsOn(h, Sofa) && !IsOn(h, Reading)));
             Assert.True(Host.Until(() => h.State("Sofa lamp", "on") == "False"));
+            h.Send("Reading corner", "on");
+            Assert.True(Host.Until(() => IsOn(h, Sofa) && IsOn(h, Reading)));
+            Assert.True(watch.ElapsedMilliseconds >= 1000);
         }
 
         [Fact]

@@ -1191,9 +1191,9 @@ namespace SOLNOTEC.Devices
             if (disposing) return;
             try
             {
-                bool notGroup = !pKey.StartsWith("grouped_light");
+                bool isGroup = pKey.StartsWith("grouped_light");
 
-                int wait = ((int)((notGroup && nextLongPut > nextPut ? nextLongPut : nextPut) - DateTime.UtcNow).TotalMilliseconds);
+                int wait = ((int)((isGroup && nextLongPut > nextPut ? nextLongPut : nextPut) - DateTime.UtcNow).TotalMilliseconds);
                 if (wait > 0) System.Threading.Thread.Sleep(System.Math.Min(wait, cGroupMs));
                 JObject state;
                 lock (pending)                                              //newest value wins; the older one is never sent
@@ -1213,7 +1213,7 @@ namespace SOLNOTEC.Devices
                 }
 
                 nextPut = DateTime.UtcNow.AddMilliseconds(cLightMs);             //The bridge got the command regardless of its answer.
-                if (notGroup) nextLongPut = DateTime.UtcNow.AddMilliseconds(cGroupMs);
+                if (isGroup) nextLongPut = DateTime.UtcNow.AddMilliseconds(cGroupMs);
 
                 if (ReportOutcome(reply, "Reply to UPDATE TO LIGHT [" + pKey, true))
                     return;
