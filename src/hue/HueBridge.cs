@@ -7,8 +7,6 @@ using Newtonsoft.Json.Linq;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Support;
 
-using _Text = System.Action<string>;
-
 namespace SOLNOTEC.Devices
 {
     /// <summary>
@@ -34,7 +32,7 @@ namespace SOLNOTEC.Devices
         private string name = string.Empty, model = string.Empty, firmware = string.Empty;
                                                               //Name, model and firmware.
         private bool online;                              //Whether its latest request reached it.
-        private _Text console;                            //The plugin's console, inherited by every device it creates.
+        private Action<string> console;                         //The plugin's console, inherited by every device it creates.
         private string key = string.Empty;                //Its username, once a link button has been pressed.
         private readonly object deviceLock = new object();    //Guards the device map.
         private readonly object httpLock = new object();      //Guards creation and disposal of the HTTP clients.
@@ -230,7 +228,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Points the queue, the client and every device at a new console.
         /// </summary>
-        internal void UpdateConsole(_Text text)
+        internal void UpdateConsole(Action<string> text)
         {
             console = text;
             sendQueue.onConsole = text;
@@ -391,29 +389,29 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Asks the bridge who it is: its id, name, model and firmware.
         /// </summary>
-        internal bool MeResolveHello()
+        internal bool Verify()
         {
             console?.Invoke("Resolving bridge at " + Address);
 
             try
             {
-                (string text, HttpOutcome outcome, int status, string reason) f1 = GetString("GET", "/api", null, 1);
+                (string text, HttpOutcome outcome, int status, string reason) reply = GetString("GET", "/api", null, 1);
 
-                if (f1.outcome != HttpOutcome.Ok || string.IsNullOrWhiteSpace(f1.text))
+                if (reply.outcome != HttpOutcome.Ok || string.IsNullOrWhiteSpace(reply.text))
                 {
-                    console?.Invoke("Resolving bridge at " + Address + ": " + (f1.status > 0 ? f1.status.ToString() : f1.reason));
+                    console?.Invoke("Resolving bridge at " + Address + ": " + (reply.status > 0 ? reply.status.ToString() : reply.reason));
 
                     return false;
                 }
 
-                JObject r1 = JObject.Parse(f1.text);
-                    string q1 = (r1.Value<string>("bridgeid") ?? string.Empty).Trim().ToLowerInvariant();
-                    if ( q1 == string.Empty) return false;
+                JObject hello = JObject.Parse(reply.text);
+                string id = (hello.Value<string>("bridgeid") ?? string.Empty).Trim().ToLowerInvariant();
+                if (id == string.Empty) return false;
 
-                    BridgeId = q1;
-                    Name     = r1.Value<string>("name")       ?? Name;
-                    Model    = r1.Value<string>("modelid")    ?? Model;
-                    Firmware = r1.Value<string>("swversion")  ?? Firmware;
+                BridgeId = id;
+                Name     = hello.Value<string>("name")       ?? Name;
+                Model    = hello.Value<string>("modelid")    ?? Model;
+                Firmware = hello.Value<string>("swversion")  ?? Firmware;
                 return true;
             }
             catch (System.Exception ex) { Owner.onException?.Invoke("Resolving bridge at " + Address, ex); }
@@ -432,23 +430,23 @@ namespace SOLNOTEC.Devices
 
             try
             {
-                JObject r3 = new JObject();
-                    r3.Add("devicetype", deviceType);
+                JObject request = new JObject();
+                request.Add("devicetype", deviceType);
 
-                    (string text, HttpOutcome outcome, int status, string reason) f3 = GetString("POST", "/api", r3.ToString(Newtonsoft.Json.Formatting.None), 1);
+                (string text, HttpOutcome outcome, int status, string reason) reply = GetString("POST", "/api", request.ToString(Newtonsoft.Json.Formatting.None), 1);
 
-                if (f3.outcome != HttpOutcome.Ok || string.IsNullOrWhiteSpace(f3.text))
+                if (reply.outcome != HttpOutcome.Ok || string.IsNullOrWhiteSpace(reply.text))
                 {
-                    console?.Invoke("Reading configuration from the bridge at " + Address + ": " + (f3.status > 0 ? f3.status.ToString() : f3.reason));
+                    console?.Invoke("Reading configuration from the bridge at " + Address + ": " + (reply.status > 0 ? reply.status.ToString() : reply.reason));
 
                     return false;
                 }
 
-                    JObject d3 = JArray.Parse(f3.text).FirstOrDefault() as JObject;
-                    string y3 = (d3?["success"] as JObject)?.Value<string>("username") ?? string.Empty;
-                    if (y3 == string.Empty) { console?.Invoke("Reading configuration from the bridge at " + Address + ": " + (((d3?["error"] as JObject)?.Value<string>("description")) ?? "no username present")); return false; }
+                JObject answer = JArray.Parse(reply.text).FirstOrDefault() as JObject;
+                string username = (answer?["success"] as JObject)?.Value<string>("username") ?? string.Empty;
+                if (username == string.Empty) { console?.Invoke("Reading configuration from the bridge at " + Address + ": " + ((answer?["error"] as JObject)?.Value<string>("description") ?? "no username present")); return false; }
 
-                    UpdateLink(y3);
+                UpdateLink(username);
                 return true;
             }
             catch (System.Exception ex) { Owner.onException?.Invoke("Reading configuration from the bridge at " + Address, ex); }
@@ -470,43 +468,43 @@ namespace SOLNOTEC.Devices
             lock (treeLock)
                 try
                 {
-                    (string text, HttpOutcome outcome, int status, string reason) f4 = GetString("GET", "/api/0/resource", null, 2);
+                    (string text, HttpOutcome outcome, int status, string reason) reply = GetString("GET", "/api/0/resource", null, 2);
 
-                    if (!ReportOutcome(f4, "Reading the device list", false) || string.IsNullOrWhiteSpace(f4.text))
+                    if (!ReportOutcome(reply, "Reading the device list", false) || string.IsNullOrWhiteSpace(reply.text))
                         return false;
 
-                    JArray q4 = JObject.Parse(f4.text)["data"] as JArray;
+                    JArray data = JObject.Parse(reply.text)["data"] as JArray;
 
-                    if (q4 == null)
+                    if (data == null)
                         return false;
 
-                    List<JObject> u4 = q4.OfType<JObject>().ToList();
+                    List<JObject> objects = data.OfType<JObject>().ToList();
 
-                    Dictionary<string, JObject> t4 = new Dictionary<string, JObject>();
-                    foreach (JObject i4 in u4) t4[i4.Value<string>("id") ?? string.Empty] = i4;
+                    Dictionary<string, JObject> byId = new Dictionary<string, JObject>();
+                    foreach (JObject item in objects) byId[item.Value<string>("id") ?? string.Empty] = item;
 
-                    Dictionary<string, string> y4 = Devices.ToDictionary(p4 => p4.ID, p4 => p4.ToString());   //Which of them are about to change, so the plugin hears of it.
+                    Dictionary<string, string> before = Devices.ToDictionary(d => d.ID, d => d.ToString());   //Which of them are about to change, so the plugin hears of it.
 
-                    HashSet<string> l4 = new HashSet<string>();
+                    HashSet<string> seen = new HashSet<string>();
 
-                    MapBridgeObjects   (u4);
-                    Dictionary<string, bool> x4 = MapZigbeeProfiles(u4);
-                    MapLights          (u4, t4, x4, l4);
-                    Dictionary<string, string> f4d4 = MapGroups        (u4, t4, l4);
-                    MapScenes          (u4, f4d4, l4);
-                    MapButtons         (u4, t4, x4, l4);
-                    MapSensors         (u4, t4, x4, l4);
+                    MapBridgeObjects   (objects);
+                    Dictionary<string, bool> reachable = MapZigbeeProfiles(objects);
+                    MapLights          (objects, byId, reachable, seen);
+                    Dictionary<string, string> groupNames = MapGroups        (objects, byId, seen);
+                    MapScenes          (objects, groupNames, seen);
+                    MapButtons         (objects, byId, reachable, seen);
+                    MapSensors         (objects, byId, reachable, seen);
 
-                    foreach (SOLNOTECBaseDevice h4 in Devices) { IHueDevice j4 = h4 as IHueDevice; if (j4 != null) j4.isPresent = l4.Contains(h4.ID); }
+                    foreach (SOLNOTECBaseDevice device in Devices) { IHueDevice hueDevice = device as IHueDevice; if (hueDevice != null) hueDevice.isPresent = seen.Contains(device.ID); }
 
                     isOnline = true;
 
-                    foreach (SOLNOTECBaseDevice a4 in Devices)
+                    foreach (SOLNOTECBaseDevice device in Devices)
                     {
-                        RefreshAvailability(a4);
+                        RefreshAvailability(device);
 
-                        if (y4.TryGetValue(a4.ID, out string z4) && z4 != a4.ToString())
-                            AnnounceChange(a4);
+                        if (before.TryGetValue(device.ID, out string was) && was != device.ToString())
+                            AnnounceChange(device);
                     }
 
                     return true;
@@ -573,11 +571,11 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private static Dictionary<string, bool> MapZigbeeProfiles(List<JObject> pObjects)
         {
-            Dictionary<string, bool> hx = new Dictionary<string, bool>();
-            foreach (JObject ux in ResourcesOfType(pObjects, "zigbee_connectivity"))
-                hx[OwnerId(ux)] = (ux.Value<string>("status") ?? "connected") == "connected";
+            Dictionary<string, bool> connected = new Dictionary<string, bool>();
+            foreach (JObject item in ResourcesOfType(pObjects, "zigbee_connectivity"))
+                connected[OwnerId(item)] = (item.Value<string>("status") ?? "connected") == "connected";
 
-            return hx;
+            return connected;
         }
 
 
@@ -926,8 +924,8 @@ namespace SOLNOTEC.Devices
                 stream?.Dispose();
 
                 SOLNOTECHttp client = new SOLNOTECHttp(pSecure: false, pHue: true) { onException = Owner.onException };
-                    client.Link("https://" + Address + ':' + Port, 10, "application/json");
-                    client.AddDefaultHeader("hue-application-key", Key);
+                client.Link("https://" + Address + ':' + Port, 10, "application/json");
+                client.AddDefaultHeader("hue-application-key", Key);
 
                 stream = client;
 
@@ -979,21 +977,21 @@ namespace SOLNOTEC.Devices
             try
             {
                 bool dirty = false;
-                    foreach (JObject obJ in JArray.Parse(pData).OfType<JObject>())
-                    {
-                        string kind = obJ.Value<string>("type") ?? string.Empty;
-                        List<JObject> entries = (obJ["data"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
+                foreach (JObject message in JArray.Parse(pData).OfType<JObject>())
+                {
+                    string kind = message.Value<string>("type") ?? string.Empty;
+                    List<JObject> entries = (message["data"] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
 
-                        if (kind == "add" || kind == "delete")
-                            dirty = true;
-                        else if (kind == "update")
-                            foreach (JObject x in entries)
-                                dirty |= ApplyUpdate(x);
-                    }
-                    if (!dirty) return;
+                    if (kind == "add" || kind == "delete")
+                        dirty = true;
+                    else if (kind == "update")
+                        foreach (JObject entry in entries)
+                            dirty |= ApplyUpdate(entry);
+                }
+                if (!dirty) return;
 
-                    GetTree();
-                    Owner.publish(this);
+                GetTree();
+                Owner.publish(this);
             }
             catch (System.Exception ex) { Owner.onException?.Invoke("Decoding an event from the bridge at " + Address, ex); }
         }
@@ -1193,7 +1191,7 @@ namespace SOLNOTEC.Devices
             {
                 bool isGroup = pKey.StartsWith("grouped_light");
 
-                int wait = ((int)((isGroup && nextLongPut > nextPut ? nextLongPut : nextPut) - DateTime.UtcNow).TotalMilliseconds);
+                int wait = (int)((isGroup && nextLongPut > nextPut ? nextLongPut : nextPut) - DateTime.UtcNow).TotalMilliseconds;
                 if (wait > 0) System.Threading.Thread.Sleep(System.Math.Min(wait, cGroupMs));
                 JObject state;
                 lock (pending)                                              //newest value wins; the older one is never sent

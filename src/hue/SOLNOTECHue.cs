@@ -527,7 +527,7 @@ namespace SOLNOTEC.Devices
 
             bridge.UpdateConsole(onConsole);
 
-            var verified = bridge.MeResolveHello();
+            var verified = bridge.Verify();
 
             HueBridge updated = null;
             bool duplicate;
