@@ -18,11 +18,11 @@ namespace SOLNOTEC.Devices
 
         private string deviceId = string.Empty;
         public string DeviceId => deviceId;
-        internal void SetDeviceId(string b) => deviceId = b;
+        internal void SetDeviceId(string id) => deviceId = id;
 
         private string baseName = string.Empty;
         public string BaseName => baseName;
-        internal void SetBaseName(string b) => baseName = b;
+        internal void SetBaseName(string name) => baseName = name;
 
         private bool present = true;
         public bool isPresent { get => present; set => present = value; }
@@ -35,14 +35,14 @@ namespace SOLNOTEC.Devices
 
         private double level = 1;
 
-        internal HueLight(HueBridge b, string d, bool e)
+        internal HueLight(HueBridge bridge, string id, bool group)
         {
-            SetBridge(b);
-            SetGroup(e);
-            ID = d;
-            Address = b.Address;
+            SetBridge(bridge);
+            SetGroup(group);
+            ID = id;
+            Address = bridge.Address;
             Manufacturer = "Philips";
-            Model = e ? "Hue.LightGroup" : "Hue.Light";
+            Model = group ? "Hue.LightGroup" : "Hue.Light";
             cct = new SOLNOTECRange { min = 2000D, max = 6535D };
             T = 2700;
             Mode = SOLNOTECLightMode.hsv;
@@ -60,38 +60,38 @@ namespace SOLNOTEC.Devices
             isGroup ? " (group)" : string.Empty, isAvailable ? string.Empty : " /!\\unavailable", isOn ? "on" : "off", level, Mode,
             H, S, T);
 
-        internal void BuildCapabilities(JObject b, bool d)
+        internal void BuildCapabilities(JObject light, bool merge)
         {
             onConsole?.Invoke("HueLight : BuildCapa " + ID);
 
             try
             {
-                if (!d)
+                if (!merge)
                 {
                     isDimmable = false;
                     isColor = false;
                     isCCT = false;
                 }
 
-                if (b["dimming"] is JObject j) isDimmable = true;
+                if (light["dimming"] is JObject) isDimmable = true;
 
-                if (b["color"] is JObject k) isColor = true;
+                if (light["color"] is JObject) isColor = true;
 
-                JObject l = (b["color_temperature"] as JObject)?["mirek_schema"] as JObject;
-                if (!(b["color_temperature"] is JObject m)) return;
+                JObject schema = (light["color_temperature"] as JObject)?["mirek_schema"] as JObject;
+                if (!(light["color_temperature"] is JObject)) return;
 
-                int n = HueColor.toKelvin(l?.Value<int?>("mirek_maximum") ?? HueColor.mirekMax);
-                int o = HueColor.toKelvin(l?.Value<int?>("mirek_minimum") ?? HueColor.mirekMin);
+                int minKelvin = HueColor.toKelvin(schema?.Value<int?>("mirek_maximum") ?? HueColor.mirekMax);
+                int maxKelvin = HueColor.toKelvin(schema?.Value<int?>("mirek_minimum") ?? HueColor.mirekMin);
 
-                if (d && isCCT)
+                if (merge && isCCT)
                 {
-                    n = (int)Math.Min(n, cct.min); //Filter mixed kind of CCT driver
-                    o = (int)Math.Max(o, cct.max);
+                    minKelvin = (int)Math.Min(minKelvin, cct.min); //Filter mixed kind of CCT driver
+                    maxKelvin = (int)Math.Max(maxKelvin, cct.max);
                 }
 
                 isCCT = true;
 
-                cct = new SOLNOTECRange { min = n, max = o }; // Mirek maximum gives the Kelvin minimum
+                cct = new SOLNOTECRange { min = minKelvin, max = maxKelvin }; // Mirek maximum gives the Kelvin minimum
             }
             catch (Exception ex)
             {
@@ -99,66 +99,66 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        internal void SyncLight(HueLight b)
+        internal void SyncLight(HueLight source)
         {
-            onConsole?.Invoke("HueLight : LightSync " + ID + " <- " + b?.ID);
+            onConsole?.Invoke("HueLight : LightSync " + ID + " <- " + source?.ID);
 
-            if (b == null || colorCommanded) return;
+            if (source == null || colorCommanded) return;
 
-            H = b.H;
-            S = b.S;
-            T = b.T;
-            Mode = isCCT && (b.Mode == SOLNOTECLightMode.cct || !isColor) ? SOLNOTECLightMode.cct : b.Mode;
+            H = source.H;
+            S = source.S;
+            T = source.T;
+            Mode = isCCT && (source.Mode == SOLNOTECLightMode.cct || !isColor) ? SOLNOTECLightMode.cct : source.Mode;
         }
 
-        internal void SyncStatus(JObject b)
+        internal void SyncStatus(JObject status)
         {
             onConsole?.Invoke("HueLight : StatusSync " + ID);
 
-            if (b == null) return;
+            if (status == null) return;
 
             try
             {
-                bool? j = (b["on"] as JObject)?.Value<bool?>("on");
-                if (j.HasValue)
+                bool? on = (status["on"] as JObject)?.Value<bool?>("on");
+                if (on.HasValue)
                 {
-                    isOn = j.Value;
+                    isOn = on.Value;
 
                     if (isOn) pendingCommand = null;
                 }
 
-                double? k = (b["dimming"] as JObject)?.Value<double?>("brightness");
-                if (k.HasValue && k.Value > 0D) level = Math.Max(0.01D, Math.Min(1D, k.Value / 100D)); // Avoid Hue 0 is not off bug
+                double? brightness = (status["dimming"] as JObject)?.Value<double?>("brightness");
+                if (brightness.HasValue && brightness.Value > 0D) level = Math.Max(0.01D, Math.Min(1D, brightness.Value / 100D)); // Avoid Hue 0 is not off bug
 
-                JObject l = (b["color"] as JObject)?["xy"] as JObject;
-                JObject m = b["color_temperature"] as JObject;
+                JObject xy = (status["color"] as JObject)?["xy"] as JObject;
+                JObject temperature = status["color_temperature"] as JObject;
 
-                SOLNOTECLightMode n = Mode;
+                SOLNOTECLightMode mode = Mode;
 
-                if (l != null)
+                if (xy != null)
                 {
-                    HueColor.fromXY(l.Value<double?>("x") ?? 0D, l.Value<double?>("y") ?? 0D, out double o, out double q); //Convert XY to HSV
+                    HueColor.fromXY(xy.Value<double?>("x") ?? 0D, xy.Value<double?>("y") ?? 0D, out double hue, out double saturation); //Convert XY to HSV
 
-                    H = o;
-                    S = q;
-                    n = SOLNOTECLightMode.hsv;
+                    H = hue;
+                    S = saturation;
+                    mode = SOLNOTECLightMode.hsv;
                 }
 
-                if (m != null)
+                if (temperature != null)
                 {
-                    int? r = m.Value<int?>("mirek");
-                    bool? t = m.Value<bool?>("mirek_valid");
-                    bool u = t.HasValue ? t.Value : r.HasValue;
+                    int? mirek = temperature.Value<int?>("mirek");
+                    bool? mirekValid = temperature.Value<bool?>("mirek_valid");
+                    bool valid = mirekValid.HasValue ? mirekValid.Value : mirek.HasValue;
 
-                    if (r.HasValue && r.Value > 0 && u)
+                    if (mirek.HasValue && mirek.Value > 0 && valid)
                     {
-                        T = HueColor.toKelvin(r.Value);
-                        n = SOLNOTECLightMode.cct;
+                        T = HueColor.toKelvin(mirek.Value);
+                        mode = SOLNOTECLightMode.cct;
                     }
-                    else if (isColor) n = SOLNOTECLightMode.hsv;
+                    else if (isColor) mode = SOLNOTECLightMode.hsv;
                 }
 
-                Mode = n;
+                Mode = mode;
                 I = isOn ? level : 0D;
             }
             catch (Exception ex)
@@ -179,9 +179,9 @@ namespace SOLNOTEC.Devices
 
             isOn = true;
             I = level;
-            JObject j = new JObject();
-            j.Add("on", OnState(true));
-            SendCommand(j);
+            JObject command = new JObject();
+            command.Add("on", OnState(true));
+            SendCommand(command);
         }
 
         public override void setOff()
@@ -190,9 +190,9 @@ namespace SOLNOTEC.Devices
 
             isOn = false;
             I = 0D;
-            JObject j = new JObject();
-            j.Add("on", OnState(false));
-            SendCommand(j);
+            JObject command = new JObject();
+            command.Add("on", OnState(false));
+            SendCommand(command);
         }
 
         public void setToggle()
@@ -261,9 +261,9 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(string.Format("HueLight : SetRGB {0} {1},{2},{3}", ID, R, G, B));
 
-            double i = I;
+            double intensity = I;
             SOLNOTECLightDevice.RGBtoHSV(this); //convert back to HSV first
-            I = i;
+            I = intensity;
 
             SendColor();
         }
@@ -276,16 +276,16 @@ namespace SOLNOTEC.Devices
 
             Mode = SOLNOTECLightMode.hsv;
             colorCommanded = true;
-            HueColor.toXY(H, S, out double j, out double k);
-            JObject l = new JObject();
-            JObject m = new JObject();
-            JObject n = new JObject();
-            n.Add("x", j);
-            n.Add("y", k);
-            m.Add("xy", n);
-            l.Add("color", m);
+            HueColor.toXY(H, S, out double x, out double y);
+            JObject command = new JObject();
+            JObject color = new JObject();
+            JObject xy = new JObject();
+            xy.Add("x", x);
+            xy.Add("y", y);
+            color.Add("xy", xy);
+            command.Add("color", color);
 
-            QueueCommand(l);
+            QueueCommand(command);
         }
 
         private void SendTemperature()
@@ -296,79 +296,79 @@ namespace SOLNOTEC.Devices
 
             Mode = SOLNOTECLightMode.cct;
             colorCommanded = true;
-            int j = (int)Math.Max(cct.min, Math.Min(cct.max, T));
-            JObject k = new JObject();
-            JObject l = new JObject();
-            l.Add("mirek", HueColor.toMirek(j));
-            k.Add("color_temperature", l);
+            int kelvin = (int)Math.Max(cct.min, Math.Min(cct.max, T));
+            JObject command = new JObject();
+            JObject temperature = new JObject();
+            temperature.Add("mirek", HueColor.toMirek(kelvin));
+            command.Add("color_temperature", temperature);
 
-            QueueCommand(k);
+            QueueCommand(command);
         }
 
-        private void QueueCommand(JObject b)
+        private void QueueCommand(JObject command)
         {
             onConsole?.Invoke(string.Format("HueLight : CommandOff {0} {1} {2}", ID, I, isOn ? "on" : "off"));
 
             if (I <= 0D && !isOn) //Store event if off
             {
-                if (!isGroup) pendingCommand = b;
+                if (!isGroup) pendingCommand = command;
                 return;
             }
 
             if (I > 0D) level = Math.Min(1D, I);
 
             pendingCommand = null;
-            SendCommand(ApplyLevel(b));
+            SendCommand(ApplyLevel(command));
         }
 
         private void RecoverCommand() // Recover event
         {
             onConsole?.Invoke("HueLight : CommandRecover " + ID);
 
-            JObject j = pendingCommand;
+            JObject command = pendingCommand;
             pendingCommand = null;
 
-            if (j == null) return;
+            if (command == null) return;
 
-            SendCommand(ApplyLevel(j));
+            SendCommand(ApplyLevel(command));
         }
 
-        private JObject ApplyLevel(JObject b) // Adapt command to  level before sending
+        private JObject ApplyLevel(JObject command) // Adapt command to  level before sending
         {
             if (isDimmable)
             {
-                JObject j = new JObject();
-                j.Add("brightness", Math.Round(Math.Max(1D, Math.Min(100D, level * 100D)), 2)); // Avoid Hue 0 is not off bug
-                b["dimming"] = j;
+                JObject dimming = new JObject();
+                dimming.Add("brightness", Math.Round(Math.Max(1D, Math.Min(100D, level * 100D)), 2)); // Avoid Hue 0 is not off bug
+                command["dimming"] = dimming;
             }
 
-            if (!isOn) b["on"] = OnState(true);
+            if (!isOn) command["on"] = OnState(true);
 
             isOn = true;
             I = level;
 
-            return b;
+            return command;
         }
 
-        private void SendCommand(JObject b)
+        private void SendCommand(JObject command)
         {
-            if (!b.HasValues) return;
+            if (!command.HasValues) return;
 
             if (TT > 0L)
             {
-                JObject j = new JObject();
-                j.Add("duration", TT);
-                b["dynamics"] = j;
+                JObject dynamics = new JObject();
+                dynamics.Add("duration", TT);
+                command["dynamics"] = dynamics;
             }
 
-            Bridge.QueueState(GetResourceType(), ID, b);
+            Bridge.QueueState(GetResourceType(), ID, command);
         }
 
-        private static JObject OnState(bool b)
+        private static JObject OnState(bool on)
         {
-            JObject j = new JObject();
-            j.Add("on", b);
-            return j;
+            JObject state = new JObject();
+            state.Add("on", on);
+            return state;
         }
     }
 }
