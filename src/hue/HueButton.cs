@@ -14,19 +14,19 @@ namespace SOLNOTEC.Devices
 
         private string resource;
         public string Resource => resource;
-        private void SetResource(string b) => resource = b;
+        private void SetResource(string id) => resource = id;
 
         private string direction;
         public string Direction => direction;
-        private void SetDirection(string b) => direction = b;
+        private void SetDirection(string name) => direction = name;
 
-        internal HueButton(HueBridge b, string d, string e = "")
+        internal HueButton(HueBridge bridge, string resource, string direction = "")
         {
-            SetBridge(b);
-            SetResource(d);
-            SetDirection(e ?? string.Empty);
-            ID = Direction == string.Empty ? d : d + "-" + Direction;
-            Address = b.Address;
+            SetBridge(bridge);
+            SetResource(resource);
+            SetDirection(direction ?? string.Empty);
+            ID = Direction == string.Empty ? resource : resource + "-" + Direction;
+            Address = bridge.Address;
             Manufacturer = "Philips";
             Model = Direction == string.Empty ? "Hue" : "Hue.Dimmer";
             isAvailable = true;
@@ -35,11 +35,11 @@ namespace SOLNOTEC.Devices
 
         private string eventName = string.Empty;
         public string Event => eventName;
-        internal void SetEvent(string b) => eventName = b;
+        internal void SetEvent(string name) => eventName = name;
 
         private string deviceId = string.Empty;
         public string DeviceId => deviceId;
-        internal void SetDeviceId(string b) => deviceId = b;
+        internal void SetDeviceId(string id) => deviceId = id;
 
         private bool present = true;
         public bool isPresent { get => present; set => present = value; }
@@ -49,10 +49,10 @@ namespace SOLNOTEC.Devices
 
         public override string ToString() => "[" + ID + "] " + Name + " is " + (isAvailable ? string.Empty : "unavailable");
 
-        internal void HandleEvent(string b)
+        internal void HandleEvent(string action)
         {
-            onConsole?.Invoke(Name + " - access " + b + " ...");
-            SetEvent(b ?? string.Empty);
+            onConsole?.Invoke(Name + " - access " + action + " ...");
+            SetEvent(action ?? string.Empty);
             if (Event == "changed" || Event == "initial_press" || Event == "start") onPressed?.Invoke(this);
         }
 

@@ -12,11 +12,11 @@ namespace SOLNOTEC.Devices
 
         private string deviceId = string.Empty;
         public string DeviceId => deviceId;
-        internal void SetDeviceId(string b) => deviceId = b;
+        internal void SetDeviceId(string id) => deviceId = id;
 
         private string baseName = string.Empty;
         public string BaseName => baseName;
-        internal void SetBaseName(string b) => baseName = b;
+        internal void SetBaseName(string name) => baseName = name;
 
         private bool present = true;
         public bool isPresent { get => present; set => present = value; }
@@ -24,11 +24,11 @@ namespace SOLNOTEC.Devices
         private bool reachable = true;
         public bool isReachable { get => reachable; set => reachable = value; }
 
-        internal HuePlug(HueBridge b, string d)
+        internal HuePlug(HueBridge bridge, string id)
         {
-            SetBridge(b);
-            ID = d;
-            Address = b.Address;
+            SetBridge(bridge);
+            ID = id;
+            Address = bridge.Address;
             Manufacturer = "Philips";
             Model = "Hue.Plug";
             hasTransition = false;
@@ -40,18 +40,18 @@ namespace SOLNOTEC.Devices
         public override string ToString() => "[" + ID + "] " + Name + " is " + (isAvailable ? string.Empty : " /!\\unavailable") +
             (isOn ? "on" : "off");
 
-        internal void SyncStatus(JObject b)
+        internal void SyncStatus(JObject status)
         {
             onConsole?.Invoke("HueSwitch : StatusSync " + ID);
 
-            bool? j = (b?["on"] as JObject)?.Value<bool?>("on");
-            if (j.HasValue) SetState(j.Value);
+            bool? on = (status?["on"] as JObject)?.Value<bool?>("on");
+            if (on.HasValue) SetState(on.Value);
         }
 
-        private void SetState(bool b)
+        private void SetState(bool on)
         {
-            isOn = b;
-            state = b ? SOLNOTECMoveState.closed : SOLNOTECMoveState.opened; // state opened off
+            isOn = on;
+            state = on ? SOLNOTECMoveState.closed : SOLNOTECMoveState.opened; // state opened off
         }
 
         public override void setClose()
@@ -59,11 +59,11 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("HuePlug : Open " + ID);
 
             SetState(true);
-            JObject j = new JObject();
-            JObject k = new JObject();
-            k.Add("on", true);
-            j.Add("on", k);
-            Bridge.QueueState("light", ID, j);
+            JObject command = new JObject();
+            JObject on = new JObject();
+            on.Add("on", true);
+            command.Add("on", on);
+            Bridge.QueueState("light", ID, command);
         }
 
         public override void setOpen()
@@ -71,11 +71,11 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("HuePlug : Close " + ID);
 
             SetState(false);
-            JObject j = new JObject();
-            JObject k = new JObject();
-            k.Add("on", false);
-            j.Add("on", k);
-            Bridge.QueueState("light", ID, j);
+            JObject command = new JObject();
+            JObject on = new JObject();
+            on.Add("on", false);
+            command.Add("on", on);
+            Bridge.QueueState("light", ID, command);
         }
     }
 }

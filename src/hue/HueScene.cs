@@ -12,11 +12,11 @@ namespace SOLNOTEC.Devices
 
         private string scene = string.Empty;
         public string Scene => scene;
-        internal void SetScene(string b) => scene = b;
+        internal void SetScene(string name) => scene = name;
 
         private string group = string.Empty;
         public string Group => group;
-        internal void SetGroup(string b) => group = b;
+        internal void SetGroup(string name) => group = name;
 
         public string DeviceId => string.Empty;
 
@@ -26,11 +26,11 @@ namespace SOLNOTEC.Devices
         private bool reachable = true;
         public bool isReachable { get => reachable; set => reachable = value; }
 
-        internal HueScene(HueBridge b, string d)
+        internal HueScene(HueBridge bridge, string id)
         {
-            SetBridge(b);
-            ID = d;
-            Address = b.Address;
+            SetBridge(bridge);
+            ID = id;
+            Address = bridge.Address;
             Manufacturer = "Philips";
             Model = "Hue.Scene";
             isAvailable = true;
@@ -43,11 +43,11 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("HueScene : Press " + Name + " Activation");
 
-            JObject j = new JObject();
-            JObject k = new JObject();
-            k.Add("action", "active");
-            j.Add("recall", k);
-            Bridge.QueueState("scene", ID, j);
+            JObject command = new JObject();
+            JObject recall = new JObject();
+            recall.Add("action", "active");
+            command.Add("recall", recall);
+            Bridge.QueueState("scene", ID, command);
         }
     }
 }

@@ -24,7 +24,7 @@ namespace SOLNOTEC.Devices
 
         private string deviceId = string.Empty;
         public string DeviceId => deviceId;
-        internal void SetDeviceId(string b) => deviceId = b;
+        internal void SetDeviceId(string id) => deviceId = id;
 
         private bool present = true;
         public bool isPresent { get => present; set => present = value; }
@@ -41,12 +41,12 @@ namespace SOLNOTEC.Devices
         public string TextOn => Kind == HueSensorKind.motion ? "Motion" : Kind == HueSensorKind.contact ? "Open" : "Low";
         public string TextOff => Kind == HueSensorKind.motion ? "No motion" : Kind == HueSensorKind.contact ? "Closed" : "Normal";
 
-        internal HueSensor(HueBridge b, string d, HueSensorKind e)
+        internal HueSensor(HueBridge bridge, string id, HueSensorKind kind)
         {
-            SetBridge(b);
-            kind = e;
-            ID = d;
-            Address = b.Address;
+            SetBridge(bridge);
+            this.kind = kind;
+            ID = id;
+            Address = bridge.Address;
             Manufacturer = "Philips";
             Model = "Hue.Sensor";
             hasTransition = false;
@@ -58,32 +58,32 @@ namespace SOLNOTEC.Devices
         public override string ToString() => "[" + ID + "] " + Name + " is " + (isAvailable ? string.Empty : " /!\\unavailable") +
             (isOn ? TextOn : TextOff) + (Temperature.HasValue ? " " + Temperature + "C" : string.Empty) + (LightLevel.HasValue ? " " + LightLevel + "lx" : string.Empty);
 
-        internal void SyncStatus(JObject b)
+        internal void SyncStatus(JObject status)
         {
             onConsole?.Invoke("HueSensor : StatusSync " + ID);
 
             try
             {
-                switch (b?.Value<string>("type"))
+                switch (status?.Value<string>("type"))
                 {
                     case "motion":
-                        bool? j = (b["motion"] as JObject)?.Value<bool?>("motion");
-                        if (j.HasValue) SetState(j.Value);
+                        bool? motion = (status["motion"] as JObject)?.Value<bool?>("motion");
+                        if (motion.HasValue) SetState(motion.Value);
                         break;
                     case "contact":
-                        string k = (b["contact_report"] as JObject)?.Value<string>("state");
-                        if (k != null) SetState(k == "no_contact");
+                        string contact = (status["contact_report"] as JObject)?.Value<string>("state");
+                        if (contact != null) SetState(contact == "no_contact");
                         break;
                     case "device_power":
-                        string l = (b["power_state"] as JObject)?.Value<string>("battery_state");
-                        if (l != null) SetState(l != "normal");
+                        string battery = (status["power_state"] as JObject)?.Value<string>("battery_state");
+                        if (battery != null) SetState(battery != "normal");
                         break;
                     case "temperature":
-                        temperature = (b["temperature"] as JObject)?.Value<double?>("temperature") ?? temperature;
+                        temperature = (status["temperature"] as JObject)?.Value<double?>("temperature") ?? temperature;
                         break;
                     case "light_level":
-                        int? m = (b["light"] as JObject)?.Value<int?>("light_level");
-                        if (m.HasValue) lightLevel = (int)Math.Round(Math.Pow(10D, (m.Value - 1) / 10000D)); // Hue light level is 10000 * log10(lux) + 1
+                        int? level = (status["light"] as JObject)?.Value<int?>("light_level");
+                        if (level.HasValue) lightLevel = (int)Math.Round(Math.Pow(10D, (level.Value - 1) / 10000D)); // Hue light level is 10000 * log10(lux) + 1
                         break;
                 }
             }
@@ -93,10 +93,10 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void SetState(bool b)
+        private void SetState(bool on)
         {
-            isOn = b;
-            state = b ? SOLNOTECMoveState.closed : SOLNOTECMoveState.opened;
+            isOn = on;
+            state = on ? SOLNOTECMoveState.closed : SOLNOTECMoveState.opened;
         }
     }
 }
