@@ -9,20 +9,20 @@ namespace SOLNOTEC.Devices
 
         public static void toXY(double h, double s, out double x, out double y) //Convert hue and sat [0..1] to CIE XY [0..1]
         {
-            double g, b, r;
-            HSVtoRGB(h, s, out g, out b, out r);
+            double r, g, b;
+            HSVtoRGB(h, s, out r, out g, out b);
 
+            r = toGammaRGB(r);
             g = toGammaRGB(g);
             b = toGammaRGB(b);
-            r = toGammaRGB(r);
 
-            double q;
-            double X = g * 0.664511 + b * 0.154324 + r * 0.162028;
-            double Y = g * 0.283881 + b * 0.668433 + r * 0.047685;
-            double Z = g * 0.000088 + b * 0.072310 + r * 0.986039;
-            q = X + Y + Z;
-            x = q > 0D ? Math.Round(X / q, 4) : 0.3227;
-            y = q > 0D ? Math.Round(Y / q, 4) : 0.3290;
+            double sum;
+            double X = r * 0.664511 + g * 0.154324 + b * 0.162028;
+            double Y = r * 0.283881 + g * 0.668433 + b * 0.047685;
+            double Z = r * 0.000088 + g * 0.072310 + b * 0.986039;
+            sum = X + Y + Z;
+            x = sum > 0D ? Math.Round(X / sum, 4) : 0.3227;
+            y = sum > 0D ? Math.Round(Y / sum, 4) : 0.3290;
         }
 
         public static void fromXY(double x, double y, out double h, out double s) //Convert CIE XY [0..1] to hue and sat [0..1]
@@ -32,38 +32,38 @@ namespace SOLNOTEC.Devices
 
             if (y <= 0D) return;
 
-            double k = x / y;
+            double X = x / y;
 
-            double b, g, r, v, tv, tn;
-            double z = (1D - x - y) / y;
+            double r, g, b, max, delta, min;
+            double Z = (1D - x - y) / y;
 
-            b = k * 1.656492 + -0.354851 + z * -0.255038;
-            g = k * -0.707196 + 1.655397 + z * 0.036152;
-            r = k * 0.051713 + -0.121364 + z * 1.011530;
+            r = X * 1.656492 + -0.354851 + Z * -0.255038;
+            g = X * -0.707196 + 1.655397 + Z * 0.036152;
+            b = X * 0.051713 + -0.121364 + Z * 1.011530;
 
-            b = gammaToRGB(Math.Max(0D, b));
-            g = gammaToRGB(Math.Max(0D, g));
             r = gammaToRGB(Math.Max(0D, r));
+            g = gammaToRGB(Math.Max(0D, g));
+            b = gammaToRGB(Math.Max(0D, b));
 
-            v = Math.Max(b, Math.Max(g, r));
-            if (v <= 0D) return;
-            b /= v;
-            g /= v;
-            r /= v;
+            max = Math.Max(r, Math.Max(g, b));
+            if (max <= 0D) return;
+            r /= max;
+            g /= max;
+            b /= max;
 
-            tn = Math.Min(b, Math.Min(g, r));
-            tv = 1D - tn;
-            s = tv;
+            min = Math.Min(r, Math.Min(g, b));
+            delta = 1D - min;
+            s = delta;
 
-            if (tv < 0.0001)
+            if (delta < 0.0001)
             {
                 s = 0D;
                 return;
             }
 
-            if (b >= 1D) h = 60D * ((g - r) / tv % 6D);
-            else if (g >= 1D) h = 60D * ((r - b) / tv + 2D);
-            else h = 60D * ((b - g) / tv + 4D);
+            if (r >= 1D) h = 60D * ((g - b) / delta % 6D);
+            else if (g >= 1D) h = 60D * ((b - r) / delta + 2D);
+            else h = 60D * ((r - g) / delta + 4D);
 
             if (h < 0D) h += 360D;
 
