@@ -220,9 +220,7 @@ namespace SOLNOTEC.Devices
             }
 
             //
-            var keyText = keys;
-
-            onKeys?.Invoke(keyText);
+            onKeys?.Invoke(keys);
 
             if (b.Key != string.Empty)
             {
@@ -460,7 +458,7 @@ namespace SOLNOTEC.Devices
                     result.Txt.TryGetValue("id", out id);
                     result.Txt.TryGetValue("bridgeid", out summary);
 
-                    track(id ?? string.Empty, result.Address ?? string.Empty, result.Port > 0 ? result.Port : 443, result.Name ?? string.Empty, summary ?? string.Empty);
+                    track(id ?? string.Empty, result.Address ?? string.Empty, result.Port > 0 ? result.Port : HueBridge.defaultPort, result.Name ?? string.Empty, summary ?? string.Empty);
                 }
 
                 // Hosts added via Link(addresses).
@@ -475,14 +473,14 @@ namespace SOLNOTEC.Devices
                 foreach (var entry in manual)
                 {
                     var parts = entry.Split(new[] { ':' });
-                    var port = 443;
+                    var port = HueBridge.defaultPort;
 
                     if (parts.Length > 1)
                     {
                         int.TryParse(parts[1], out port);
                     }
 
-                    track(string.Empty, parts[0], port > 0 ? port : 443, string.Empty, string.Empty);
+                    track(string.Empty, parts[0], port > 0 ? port : HueBridge.defaultPort, string.Empty, string.Empty);
                 }
             }
             catch (Exception e)
@@ -530,16 +528,16 @@ namespace SOLNOTEC.Devices
             var verified = bridge.Verify();
 
             HueBridge updated = null;
-            bool duplicate;
+            bool invalid;
 
             lock (sync)
             {
-                duplicate = !verified && bridge.BridgeId == string.Empty;
+                invalid = !verified && bridge.BridgeId == string.Empty;
 
                 // Unconfirmed host without an id: surface it through Silent instead of tracking it.
-                if (duplicate)
+                if (invalid)
                 {
-                    silentHosts.Add(port == 443 ? address : string.Format("{0}:{1}", address, port));
+                    silentHosts.Add(port == HueBridge.defaultPort ? address : string.Format("{0}:{1}", address, port));
                 }
                 else
                 {
@@ -552,9 +550,9 @@ namespace SOLNOTEC.Devices
                 }
             }
 
-            if (duplicate || updated != null || disposed)
+            if (invalid || updated != null || disposed)
             {
-                onConsole?.Invoke(string.Format("SOLNOTECHue.track() --> Closing {0}:{1} (invalid or duplicate)", address, port, duplicate ? "Invalid" : "Log a support ticket and include the full console log"));
+                onConsole?.Invoke(string.Format("SOLNOTECHue.track() --> Closing {0}:{1} (invalid or duplicate)", address, port, invalid ? "Invalid" : "Log a support ticket and include the full console log"));
 
                 bridge.Dispose();
 
