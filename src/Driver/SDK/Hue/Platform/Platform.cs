@@ -161,8 +161,7 @@ namespace SOLNOTEC.SDK.Hue.Platform
 
                     List<string> msgs;
 
-                    var og = _eventgate;
-                    lock (og)
+                    lock (_eventgate)
                     {
                         _asking = true;
                     }
@@ -176,14 +175,14 @@ namespace SOLNOTEC.SDK.Hue.Platform
                             hue.keys = IO.getSaved<string>(SDKValueID.LinkKeys, string.Empty) ?? string.Empty;
                         }
 
-                        var dss = IO.getString("LinkIP");
-                        var ips = dss.Split(new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim());
+                        var linkIP = IO.getString("LinkIP");
+                        var ips = linkIP.Split(new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim());
                         hue.Link(ips);
                     }
                     finally
                     {
                         _askingThreadID = 0;
-                        lock (og)
+                        lock (_eventgate)
                         {
                             _asking = false;
                             onEnd();
@@ -215,7 +214,7 @@ namespace SOLNOTEC.SDK.Hue.Platform
                         msgs.Add($"Please press the sync button on the bridge: {hue.pressText(unsigned)}");
                     }
 
-                    string msg = (msgs.Count == 0) ? (string)null : string.Join(" ", msgs);
+                    string msg = (msgs.Count == 0) ? null : string.Join(" ", msgs);
 
                     if (msg == null)
                     {
