@@ -729,11 +729,11 @@ namespace SOLNOTEC.Devices
         }
         // Hue
         // ---------------------------------------------------
-        internal void deviceChanged(SOLNOTECBaseDevice b)
+        internal void deviceChanged(SOLNOTECBaseDevice device)
         {
-            onConsole?.Invoke(string.Format("SOLNOTECHue.deviceChanged(b={0})", b));
+            onConsole?.Invoke(string.Format("SOLNOTECHue.deviceChanged(device={0})", device));
 
-            onUpdate?.Invoke(b);
+            onUpdate?.Invoke(device);
         }
     }
 }
