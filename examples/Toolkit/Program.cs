@@ -1,4 +1,4 @@
-// A driver that uses the toolkit's appliance and interlocked button list (J13-J15): it pairs a washer and a fan's
+// A driver that uses the toolkit's appliance and interlocked button list: it pairs a washer and a fan's
 // speed list, applies their configuration as the host does, and shows what reaches the devices.
 using System;
 

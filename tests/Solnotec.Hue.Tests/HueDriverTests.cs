@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SOLNOTEC.Tests
 {
-    // J1-J12: the Hue driver as Crestron Home runs it, against the bridge stand-in.
+    // The Hue driver as Crestron Home runs it, against the bridge stand-in.
     public class HueDriverTests
     {
         const string Sofa = "1a000001", Reading = "1a000002", Plug = "1a000003", Relax = "5c000001";
@@ -23,7 +23,7 @@ namespace SOLNOTEC.Tests
         static bool IsOn(Host h, string id) => (bool)At(h, id, "on.on");
 
         [Fact]
-        public void J1_linking_by_address_pairs_the_home()
+        public void linking_by_address_pairs_the_home()
         {
             using var h = new Host();
             h.Link();
@@ -41,7 +41,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J1_a_malformed_or_silent_address_shows_at_LinkIP_and_the_link_is_tried_again()
+        public void a_malformed_or_silent_address_shows_at_LinkIP_and_the_link_is_tried_again()
         {
             using var h = new Host(start: false);
 
@@ -55,7 +55,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J2_pairing_waits_for_the_link_button_and_a_restart_uses_the_saved_key()
+        public void pairing_waits_for_the_link_button_and_a_restart_uses_the_saved_key()
         {
             using var h = new Host();
 
@@ -73,7 +73,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J2_stored_keys_keep_only_whole_pairs()
+        public void stored_keys_keep_only_whole_pairs()
         {
             using var hue = new SOLNOTECHue { keys = "001788fffe123456=abc;=x;bare;empty=;127.0.0.1:8443=def" };
 
@@ -81,7 +81,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J3_an_advertised_bridge_is_found_without_an_address()
+        public void an_advertised_bridge_is_found_without_an_address()
         {
             using var h = new Host(advertise: true);
             h.Bridge.PressLinkButton();
@@ -91,7 +91,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J4_light_commands_reach_the_bridge_as_the_light_can_take_them()
+        public void light_commands_reach_the_bridge_as_the_light_can_take_them()
         {
             using var h = new Host();
             h.Link();
@@ -114,7 +114,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J4_a_colour_set_while_off_is_sent_with_the_next_on()
+        public void a_colour_set_while_off_is_sent_with_the_next_on()
         {
             using var h = new Host();
             h.Link();
@@ -130,7 +130,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J4_colour_survives_the_trip_to_xy_and_back()
+        public void colour_survives_the_trip_to_xy_and_back()
         {
             HueColor.toXY(1D / 3D, 1D, out var x, out var y);
             HueColor.fromXY(x, y, out var hue, out var saturation);
@@ -140,7 +140,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J5_a_room_light_switches_its_lights()
+        public void a_room_light_switches_its_lights()
         {
             using var h = new Host();
             h.Link();
@@ -155,7 +155,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J6_a_scene_button_recalls_its_scene()
+        public void a_scene_button_recalls_its_scene()
         {
             using var h = new Host();
             h.Link();
@@ -165,7 +165,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J7_a_plug_is_an_outlet()
+        public void a_plug_is_an_outlet()
         {
             using var h = new Host();
             h.Link();
@@ -176,7 +176,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J8_sensor_changes_reach_the_host_with_their_texts()
+        public void sensor_changes_reach_the_host_with_their_texts()
         {
             using var h = new Host();
             h.Link();
@@ -192,7 +192,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J9_a_button_press_raises_its_event_and_each_dial_direction_is_a_button()
+        public void a_button_press_raises_its_event_and_each_dial_direction_is_a_button()
         {
             using var h = new Host();
             h.Link();
@@ -206,7 +206,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J10_changes_on_the_bridge_reach_the_host()
+        public void changes_on_the_bridge_reach_the_host()
         {
             using var h = new Host();
             h.Link();
@@ -222,7 +222,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J10_a_dropped_event_stream_is_reopened()
+        public void a_dropped_event_stream_is_reopened()
         {
             using var h = new Host();
             h.Link();
@@ -235,7 +235,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J11_a_silent_bridge_makes_its_devices_unavailable_until_it_answers()
+        public void a_silent_bridge_makes_its_devices_unavailable_until_it_answers()
         {
             using var h = new Host();
             h.Link();
@@ -248,7 +248,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J11_a_device_that_loses_connectivity_is_unavailable()
+        public void a_device_that_loses_connectivity_is_unavailable()
         {
             using var h = new Host();
             h.Link();
@@ -259,7 +259,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J11_a_refused_username_is_cleared_and_stored()
+        public void a_refused_username_is_cleared_and_stored()
         {
             using var h = new Host();
             h.Link();
@@ -270,7 +270,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J12_an_outlet_picked_as_a_light_drives_the_plug_and_stays_a_light_after_a_restart()
+        public void an_outlet_picked_as_a_light_drives_the_plug_and_stays_a_light_after_a_restart()
         {
             using var h = new Host();
             h.Link();

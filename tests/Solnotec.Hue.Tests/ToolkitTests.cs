@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SOLNOTEC.Tests
 {
-    // J13-J15: the toolkit's appliance and button lists, paired by a driver of their own.
+    // The toolkit's appliance and button lists, paired by a driver of their own.
     public class ToolkitTests
     {
         class Washer : SOLNOTECApplianceDevice
@@ -55,7 +55,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J13_an_appliance_is_established_when_applied_and_takes_its_alerts()
+        public void an_appliance_is_established_when_applied_and_takes_its_alerts()
         {
             using var driver = new Driver();
             var washer = new Washer { ID = "washer", Name = "Washer" };
@@ -77,7 +77,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J14_a_press_in_the_list_reaches_the_device()
+        public void a_press_in_the_list_reaches_the_device()
         {
             using var driver = new Driver();
             var fan = new Fan { ID = "fan", Name = "Fan" };
@@ -88,7 +88,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void J15_an_interlocked_list_selects_one_mode()
+        public void an_interlocked_list_selects_one_mode()
         {
             using var driver = new Driver();
             var list = (CPLLCSDKDeviceListInterlock)Fans(driver, new Fan { ID = "fan", Name = "Fan" }, "Speed 1").Device;
