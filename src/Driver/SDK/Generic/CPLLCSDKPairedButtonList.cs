@@ -14,7 +14,7 @@ namespace SOLNOTEC.SDK.Platform
     public partial class CPLLCSDKPairedButtonList : CPLLCSDKPlatformExtension
     {
         public CPLLCSDKPairedButtonList(CPLLCSDKPlatform owner, SOLNOTECListButtonsDevice device, bool testing = false)
-            : this(owner, device, "button", (string[])null, (string)null, 10, testing)
+            : this(owner, device, "button", null, null, 10, testing)
         {
         }
 
