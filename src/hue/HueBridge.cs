@@ -32,7 +32,7 @@ namespace SOLNOTEC.Devices
         private string name = string.Empty, model = string.Empty, firmware = string.Empty;
                                                               //Name, model and firmware.
         private bool online;                              //Whether its latest request reached it.
-        private Action<string> console;                         //The plugin's console, inherited by every device it creates.
+        private Action<string> console;                   //The plugin's console, inherited by every device it creates.
         private string key = string.Empty;                //Its username, once a link button has been pressed.
         private readonly object deviceLock = new object();    //Guards the device map.
         private readonly object httpLock = new object();      //Guards creation and disposal of the HTTP clients.
